@@ -1,0 +1,5 @@
+namespace AutomatsManager.Enums {
+    public static class CommandId {
+        public const string SetBackup = "SetBackup";
+    }
+}

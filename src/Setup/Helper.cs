@@ -1,0 +1,9 @@
+using Util;
+
+namespace Setup {
+    public static class Helper {
+        public static void WriteLog(string text) {
+            Logger.Write(text);
+        }
+    }
+}

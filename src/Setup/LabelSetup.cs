@@ -1,0 +1,5 @@
+namespace Setup {
+    public static class LabelSetup {
+        public const string LabelNameNoSpace = "Security";
+    }
+}
