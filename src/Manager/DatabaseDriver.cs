@@ -135,6 +135,7 @@ namespace Alvolia.Manager {
             SQLiteConnection connection = null;
             var fileName = DatabaseFile;
             try {
+                Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                 SQLiteConnection.CreateFile(fileName);
 
                 password = _crypto.Xor(password);
@@ -142,8 +143,10 @@ namespace Alvolia.Manager {
                 connection = new SQLiteConnection(connectionString);
                 connection.Open();
 
-                var sql = "CREATE TABLE categories (ID INTEGER PRIMARY KEY, name TEXT NOT NULL, tooltip TEXT, children INTEGER NOT NULL, priority int)";
+                var sql = "CREATE TABLE categories (ID INTEGER PRIMARY KEY, name TEXT NOT NULL, tooltip TEXT, children INTEGER NOT NULL, priority int, parent_id INTEGER)";
                 var cmd = new SQLiteCommand(sql, connection);
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = "CREATE TABLE data (ID INTEGER PRIMARY KEY, category_id TEXT DEFAULT 0, title TEXT, login TEXT, email TEXT, password TEXT, url TEXT, create_time INTEGER, modified_time INTEGER, deleted_category_id INTEGER, caseSensitiveUsername TEXT, caseSensitivePassword TEXT, about TEXT, priority INTEGER)";
                 cmd.ExecuteNonQuery();
                 foreach (var item in _categoryNames) {
                     cmd.CommandText = "INSERT INTO categories (name, tooltip, children,priority) VALUES (@name, @name,0,0)";
@@ -307,8 +310,7 @@ namespace Alvolia.Manager {
                 if (IsOpen)
                     Close(true); // Closes the previous and creates the backup 
 
-                password = _crypto.Xor(password);
-                var connectionString = string.Format("data source={0};Read Only=False;legacy format=True;UTF8Encoding=True;Password={1};", fileName, password);
+                var connectionString = string.Format("data source={0};Read Only=False;legacy format=True;UTF8Encoding=True;Password={1};", fileName, _crypto.Xor(password));
                 _connection = new SQLiteConnection(connectionString);
                 _connection.Open();
 
@@ -378,6 +380,7 @@ namespace Alvolia.Manager {
                     _command.CommandText = string.Format("INSERT INTO categories (name, tooltip, parent_id,children,priority) VALUES (@name, @tooltip, {0},0,(SELECT IFNULL( (SELECT (MAX(priority)+1) FROM categories WHERE parent_id={0}),0)))", parentId);
                     _command.ExecuteNonQuery();
                     _command.CommandText = string.Format("UPDATE categories SET children = 1 WHERE ID = {0}", parentId);
+                    _command.ExecuteNonQuery();
                 }
 
                 _command.CommandText = "SELECT MAX(ID) FROM categories";
@@ -424,6 +427,14 @@ namespace Alvolia.Manager {
         }
 
         public void RemoveEmptyCategories() {
+            try {
+                _command.CommandText = "DELETE FROM categories WHERE ID <> @bin AND ID NOT IN (SELECT category_id FROM data WHERE category_id IS NOT NULL) AND ID NOT IN (SELECT parent_id FROM categories WHERE parent_id IS NOT NULL)";
+                SetParameters(_command, "@bin", _deletedID.ToString());
+                _command.ExecuteNonQuery();
+                LoadCategory();
+            } catch (Exception e) {
+                Logger.Write(e.Message, e.StackTrace);
+            }
         }
 
         public void DeleteRecord(int id) {
@@ -437,12 +448,15 @@ namespace Alvolia.Manager {
 
         public void UpdateRecord(int id, string column, string newValue) {
             try {
+                var sql = string.Format("UPDATE data SET {0} = @newValue, modified_time = {1} WHERE ID = {2}", column, DateTime.Now.ToBinary(), id);
                 if (_reader != null && !_reader.IsClosed) {
-                    var cmd = new SQLiteCommand(string.Format("UPDATE data SET {0} = @newValue, modified_time = {1} WHERE ID = {2}", column, DateTime.Now.ToBinary(), id), _connection);
+                    var cmd = new SQLiteCommand(sql, _connection);
                     SetParameters(cmd, "@newValue", newValue);
                     cmd.ExecuteNonQuery();
                     cmd.Dispose();
                 } else {
+                    _command.CommandText = sql;
+                    SetParameters(_command, "@newValue", newValue);
                     _command.ExecuteNonQuery();
                 }
             } catch (Exception e) {
@@ -510,7 +524,7 @@ namespace Alvolia.Manager {
                 if (_deletedID != 0) {
                     MoveCategory(categoryId, _deletedID);
                 } else {
-                    _command.CommandText = "DELETE FROM categories WHERE name = @name AND tooltip = @tooltip";
+                    _command.CommandText = "INSERT INTO categories (name, tooltip, children, priority) VALUES (@name, @tooltip, 0, 0)";
                     SetParameters(_command, "@name", _CATEGORY_DELETED, "@tooltip", _TOOLTIP_CATEGORY_DELETED);
                     _command.ExecuteNonQuery();
                     _command.CommandText = "SELECT MAX(ID) FROM categories";
@@ -530,7 +544,7 @@ namespace Alvolia.Manager {
                 if (_deletedID != 0) {
                     MoveRecord(dataId, _deletedID);
                 } else {
-                    _command.CommandText = "DELETE FROM data WHERE NAME = @name";
+                    _command.CommandText = "INSERT INTO categories (name, tooltip, children, priority) VALUES (@name, @name, 0, 0)";
                     SetParameters(_command, "@name", _CATEGORY_DELETED);
                     _command.ExecuteNonQuery();
 
@@ -582,7 +596,7 @@ namespace Alvolia.Manager {
             if (categoryId == _deletedID)
                 return true;
 
-            _command.CommandText = string.Format("SELECT IsNull(parent_id ,0) FROM categories WHERE ID = {0}", categoryId);
+            _command.CommandText = string.Format("SELECT IFNULL(parent_id ,0) FROM categories WHERE ID = {0}", categoryId);
             var tmp = _command.ExecuteScalar();
             try {
                 return IsDeleted(Convert.ToInt32(tmp));
@@ -765,7 +779,7 @@ namespace Alvolia.Manager {
 
         private int CountRecords(int categoryId) {
             try {
-                _command.CommandText = categoryId == 0 ? "SELECT COUNT(*) FROM data WHERE category_id IS NULL OR category_id = 0" : $"SELECT COUNT(*) FROM categories WHERE parent_id={categoryId}";
+                _command.CommandText = categoryId == 0 ? "SELECT COUNT(*) FROM data WHERE category_id IS NULL OR category_id = 0" : $"SELECT COUNT(*) FROM data WHERE category_id={categoryId}";
                 var scalar = _command.ExecuteScalar();
                 if (scalar != DBNull.Value)
                     return Convert.ToInt32(scalar);
@@ -869,6 +883,7 @@ namespace Alvolia.Manager {
             try {
                 var data = new List<Record>();
                 var categories = GetCategoryList();
+                categories.Insert(0, new Category(0, null, null, false, 0)); // the root's records
                 foreach (var category in categories) {
                     BeginReadFromCategory(category.Id);
                     while (GetNextFromCategory())
