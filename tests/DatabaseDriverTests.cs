@@ -169,6 +169,7 @@ namespace Security.Tests {
             _db.Question = "Pet?";
             _db.Answer = "Cat";
             _db.Close();
+            Assert.False(_db.Open("wrong"));
             Assert.True(DatabaseDriver.ReadRescueData(out var password, out var email, out var question, out var answer, false) > 0);
             Assert.Equal(("secret", "me@example.org", "Pet?", "Cat"), (password, email, question, answer));
             Assert.True(_db.Open("secret"));

@@ -309,6 +309,7 @@ namespace Alvolia.Manager {
 
                 if (IsOpen)
                     Close(true); // Closes the previous and creates the backup 
+                _openFileName = fileName;
 
                 var connectionString = string.Format("data source={0};Read Only=False;legacy format=True;UTF8Encoding=True;Password={1};", fileName, _crypto.Xor(password));
                 _connection = new SQLiteConnection(connectionString);
@@ -319,7 +320,6 @@ namespace Alvolia.Manager {
                 var scalar = _command.ExecuteScalar();
 
                 _password = password;
-                _openFileName = fileName;
 
                 if (scalar != DBNull.Value)
                     _deletedID = Convert.ToInt32(scalar);
