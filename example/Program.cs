@@ -27,7 +27,7 @@ namespace Example {
             var vault = new DatabaseDriver(new[] { "Recycle bin", "Personal", "Work" }, "Recycle bin", "Deleted records");
             if (!File.Exists(DatabaseDriver.DatabaseFile))
                 DatabaseDriver.CreateDatabase(args[1]);
-            if (!vault.Open(args[1]) || !vault.IsOpen) {
+            if (!vault.Open(args[1])) {
                 Console.Error.WriteLine("Wrong password.");
                 return 1;
             }

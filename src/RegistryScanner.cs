@@ -77,6 +77,7 @@ namespace Alvolia
                         String[] valueNames = registryKey.GetValueNames();
                         foreach (String valueName in valueNames)
                         {
+                            if (ExcludedList.Contains(valueName)) continue; // Analyse skips these too
                             // Each value gets its own try so one failed deletion does not stop the
                             // rest; count includes only values actually removed.
                             try

@@ -140,6 +140,7 @@ namespace Security.Tests {
             _db.MoveRecordToBin(1);
             var bin = _db.DeletedID;
             Assert.Equal(bin.ToString(), _db.GetRecord(1).CategoryId);
+            Assert.Equal(1, _db.GetRecordCount(bin, true));
             _db.DeleteCategory(bin);
             _db.MoveCategoryToBin(2);
             var parent = _db.GetCategory(2).Parent;
@@ -173,6 +174,13 @@ namespace Security.Tests {
             Assert.True(DatabaseDriver.ReadRescueData(out var password, out var email, out var question, out var answer, false) > 0);
             Assert.Equal(("secret", "me@example.org", "Pet?", "Cat"), (password, email, question, answer));
             Assert.True(_db.Open("secret"));
+
+            // Longer than the 255 bytes that one length byte can tell.
+            _db.Question = "What was the name of the street where you lived when you were ten years old, and the house number?";
+            _db.Answer = "Elm Street, house number twelve, Springfield";
+            _db.Close();
+            Assert.True(_db.Open("secret"));
+            Assert.Equal(("secret", "me@example.org", "Elm Street, house number twelve, Springfield"), (_db.Password, _db.RescueEmail, _db.Answer));
         }
 
         [Fact]

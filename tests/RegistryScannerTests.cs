@@ -45,17 +45,17 @@ namespace Security.Tests {
         }
 
         [Fact]
-        public void DeleteRemovesTheValuesAndClearEmpties() {
+        public void DeleteRemovesTheValuesLessExcludedAndClearEmpties() {
             var scanner = MakeScanner();
             scanner.Analyse();
             scanner.Clear();
             Assert.Empty(scanner.Records);
             Assert.Equal(0, scanner.Count);
 
-            Assert.Equal(4, scanner.Delete());
+            Assert.Equal(3, scanner.Delete());
             Assert.Equal(0, scanner.Count);
             using (var a = Registry.CurrentUser.OpenSubKey(Root + @"\A"))
-                Assert.Empty(a.GetValueNames());
+                Assert.Equal(new[] { "kept" }, a.GetValueNames());
             using (var b = Registry.CurrentUser.OpenSubKey(Root + @"\B"))
                 Assert.Empty(b.GetValueNames());
         }

@@ -335,7 +335,7 @@ namespace Alvolia.Manager {
                     return false;
             }
             
-            return true;
+            return false;
         }
 
         public bool Open(string fileName, string password, string email, bool isNew=false) {
@@ -486,7 +486,7 @@ namespace Alvolia.Manager {
 
         public void MoveCategory(int categoryId, int newParentId) {
             try {
-                if (categoryId == 0)
+                if (newParentId == 0)
                     _command.CommandText = string.Format("UPDATE categories SET parent_id=NULL WHERE ID={0}", categoryId);
                 else
                     _command.CommandText = string.Format("UPDATE categories SET parent_id={0} WHERE ID={1}", newParentId, categoryId);
@@ -551,6 +551,7 @@ namespace Alvolia.Manager {
                     _command.CommandText = "SELECT MAX(ID) FROM categories";
                     var scalar = _command.ExecuteScalar();
                     _deletedID = Convert.ToInt32(scalar);
+                    LoadCategory();
 
                     MoveRecord(dataId, _deletedID);
                 }
@@ -834,14 +835,21 @@ namespace Alvolia.Manager {
             password = email = question = answer = null;
 
             try {
-                int length;
+                int length, tail = 1;
                 using (var fs = new FileStream(DatabaseFile, FileMode.Open, FileAccess.ReadWrite)) {
                     fs.Seek(-1, SeekOrigin.End);
                     length = fs.ReadByte(); //length of the length
+                    if (length == 0) { // A length above 255 stands in the four bytes before the 0
+                        var bytes = new byte[4];
+                        fs.Seek(-5, SeekOrigin.End);
+                        fs.Read(bytes, 0, 4);
+                        length = BitConverter.ToInt32(bytes, 0);
+                        tail = 5;
+                    }
                     if (length <= 0)
                         return 0; //There is no data available
 
-                    fs.Seek(-length - 1, SeekOrigin.End);
+                    fs.Seek(-length - tail, SeekOrigin.End);
                     var buffer = new byte[length];
                     fs.Read(buffer, 0, length);
 
@@ -850,7 +858,7 @@ namespace Alvolia.Manager {
                     if (dataArray.Length < 2)
                         return 0;
                     if (removeInfo)
-                        fs.SetLength(fs.Length - (length + 1));
+                        fs.SetLength(fs.Length - (length + tail));
                 }
 
                 password = Crypto.DecryptStringAes(dataArray[0]);
@@ -858,7 +866,7 @@ namespace Alvolia.Manager {
                 question = Crypto.DecryptStringAes(dataArray[2]);
                 answer = Crypto.DecryptStringAes(dataArray[3]);
 
-                return length+1;
+                return length+tail;
             } catch (Exception) {
                 return 0;
             }
@@ -873,7 +881,9 @@ namespace Alvolia.Manager {
             var toWrite = Encoding.UTF8.GetBytes(temp);
             using (var fs = new FileStream(_openFileName, FileMode.Append, FileAccess.Write)) {
                 fs.Write(toWrite, 0, toWrite.Length);
-                fs.WriteByte((byte)toWrite.Length);
+                if (toWrite.Length > 255) // Too long for one byte: four bytes, then 0 in its place
+                    fs.Write(BitConverter.GetBytes(toWrite.Length), 0, 4);
+                fs.WriteByte((byte)(toWrite.Length > 255 ? 0 : toWrite.Length));
             }
         }
 
