@@ -362,7 +362,7 @@ namespace Alvolia.Manager {
             if (string.IsNullOrEmpty(_openFileName)) return; // Not open any file
 
             if (!skipInfo)
-                WriteRecue();
+                WriteRescue();
 
             _openFileName = null;
             if (!skipBackup)
@@ -872,7 +872,7 @@ namespace Alvolia.Manager {
             }
         }
 
-        private void WriteRecue() { // WRITE TO FILE
+        private void WriteRescue() { // WRITE TO FILE
             if (_password == null || _email == null || _password.Length == 0 ||  _email.Length == 0 || _question == null || _answer==null || _question.Length == 0 || _answer.Length == 0)
                 return;
 
