@@ -111,7 +111,7 @@ namespace Alvolia
         }
         public override String ToString()
         {
-            return String.Copy(RegKeyPath);
+            return RegKeyPath;
         }
         public override List<LocalRecords> Rezultati { get { return Records; } }
     }

@@ -305,9 +305,6 @@ namespace Alvolia.Manager {
                     ReadRescueData(out _password, out _email, out _question,out _answer);
 
                 if (IsOpen)
-                    string.Equals(fileName, _openFileName, StringComparison.CurrentCultureIgnoreCase);
-
-                if (IsOpen)
                     Close(true); // Closes the previous and creates the backup 
                 _openFileName = fileName;
 
@@ -331,8 +328,6 @@ namespace Alvolia.Manager {
                 return true;
             } catch (Exception) {
                 Close(skipInfo);
-                if (password != string.Empty)
-                    return false;
             }
             
             return false;
@@ -563,7 +558,7 @@ namespace Alvolia.Manager {
 
         public void BeginReadFromCategory(int categoryId) {
             if (categoryId == 0)
-                _command.CommandText = string.Format("SELECT * FROM data WHERE category_id IS NULL OR category_id = 0 ORDER BY priority DESC");
+                _command.CommandText = "SELECT * FROM data WHERE category_id IS NULL OR category_id = 0 ORDER BY priority DESC";
             else
                 _command.CommandText = string.Format("SELECT * FROM data WHERE category_id = {0} ORDER BY priority DESC", categoryId);
             try {
@@ -908,9 +903,7 @@ namespace Alvolia.Manager {
                     cmd = CommandId.SetBackup,
                     data = encries
                 };
-                var serialized = Serializer.SerializeObject(hNewObject);
-
-                return serialized;
+                return Serializer.SerializeObject(hNewObject);
             }
             catch (Exception e) {
                 Logger.Write("System error", 1195, e.Message, e.StackTrace);
