@@ -834,7 +834,7 @@ namespace Alvolia.Manager {
                 using (var fs = new FileStream(DatabaseFile, FileMode.Open, FileAccess.ReadWrite)) {
                     fs.Seek(-1, SeekOrigin.End);
                     length = fs.ReadByte(); //length of the length
-                    if (length == 0) { // A length above 255 stands in the four bytes before the 0
+                    if (length == 0) { // A length above byte.MaxValue stands in the four bytes before the 0
                         var bytes = new byte[4];
                         fs.Seek(-5, SeekOrigin.End);
                         fs.Read(bytes, 0, 4);
@@ -876,9 +876,9 @@ namespace Alvolia.Manager {
             var toWrite = Encoding.UTF8.GetBytes(temp);
             using (var fs = new FileStream(_openFileName, FileMode.Append, FileAccess.Write)) {
                 fs.Write(toWrite, 0, toWrite.Length);
-                if (toWrite.Length > 255) // Too long for one byte: four bytes, then 0 in its place
+                if (toWrite.Length > byte.MaxValue) // Too long for one byte: four bytes, then 0 in its place
                     fs.Write(BitConverter.GetBytes(toWrite.Length), 0, 4);
-                fs.WriteByte((byte)(toWrite.Length > 255 ? 0 : toWrite.Length));
+                fs.WriteByte((byte)(toWrite.Length > byte.MaxValue ? 0 : toWrite.Length));
             }
         }
 
@@ -895,15 +895,15 @@ namespace Alvolia.Manager {
                         data.Add(CurrentRecord);
                 }
 
-                var tmp = Serializer.SerializeObject(data);
-                var encries = Crypto.EncryptStringAES_CryptoJS_Formated(tmp);
+                var json = Serializer.SerializeObject(data);
+                var encrypted = Crypto.EncryptStringAES_CryptoJS_Formated(json);
 
-                var hNewObject = new BackupMessage
+                var message = new BackupMessage
                 {
                     cmd = CommandId.SetBackup,
-                    data = encries
+                    data = encrypted
                 };
-                return Serializer.SerializeObject(hNewObject);
+                return Serializer.SerializeObject(message);
             }
             catch (Exception e) {
                 Logger.Write("System error", 1195, e.Message, e.StackTrace);
