@@ -593,9 +593,9 @@ namespace Alvolia.Manager {
                 return true;
 
             _command.CommandText = string.Format("SELECT IFNULL(parent_id ,0) FROM categories WHERE ID = {0}", categoryId);
-            var tmp = _command.ExecuteScalar();
+            var parentId = _command.ExecuteScalar();
             try {
-                return IsDeleted(Convert.ToInt32(tmp));
+                return IsDeleted(Convert.ToInt32(parentId));
             } catch {
                 return false;
             }
@@ -698,18 +698,18 @@ namespace Alvolia.Manager {
             return record;
         }
 
-        private void TreeRec(int id, Category c, ref Category s) {
+        private void TreeRec(int id, Category c, ref Category found) {
             if (c == null) return;
             if (c.Id == id) {
-                s = c;
+                found = c;
                 return;
             }
             foreach (var cc in c.Children) {
                 if (cc.Id == id) {
-                    s = cc;
+                    found = cc;
                     return;
                 }
-                TreeRec(id, cc, ref s);
+                TreeRec(id, cc, ref found);
             }
         }
 
@@ -871,9 +871,9 @@ namespace Alvolia.Manager {
             if (_password == null || _email == null || _password.Length == 0 ||  _email.Length == 0 || _question == null || _answer==null || _question.Length == 0 || _answer.Length == 0)
                 return;
 
-            var temp = Crypto.EncryptStringAes(_password) + @"|||" + Crypto.EncryptStringAes(_email) + @"|||" + Crypto.EncryptStringAes(_question) + @"|||" + Crypto.EncryptStringAes(_answer);
+            var rescueData = Crypto.EncryptStringAes(_password) + @"|||" + Crypto.EncryptStringAes(_email) + @"|||" + Crypto.EncryptStringAes(_question) + @"|||" + Crypto.EncryptStringAes(_answer);
 
-            var toWrite = Encoding.UTF8.GetBytes(temp);
+            var toWrite = Encoding.UTF8.GetBytes(rescueData);
             using (var fs = new FileStream(_openFileName, FileMode.Append, FileAccess.Write)) {
                 fs.Write(toWrite, 0, toWrite.Length);
                 if (toWrite.Length > byte.MaxValue) // Too long for one byte: four bytes, then 0 in its place
