@@ -139,7 +139,7 @@ namespace Alvolia.Manager {
                 SQLiteConnection.CreateFile(fileName);
 
                 password = _crypto.Xor(password);
-                var connectionString = string.Format("data source={0};Read Only=False;legacy format=True;UTF8Encoding=True;Password={1};", fileName, password);
+                var connectionString = string.Format("data source={0};Read Only=False;legacy format=True;UseUTF16Encoding=False;Password={1};", fileName, password);
                 connection = new SQLiteConnection(connectionString);
                 connection.Open();
 
@@ -308,7 +308,7 @@ namespace Alvolia.Manager {
                     Close(true); // Closes the previous and creates the backup 
                 _openFileName = fileName;
 
-                var connectionString = string.Format("data source={0};Read Only=False;legacy format=True;UTF8Encoding=True;Password={1};", fileName, _crypto.Xor(password));
+                var connectionString = string.Format("data source={0};Read Only=False;legacy format=True;UseUTF16Encoding=False;Password={1};", fileName, _crypto.Xor(password));
                 _connection = new SQLiteConnection(connectionString);
                 _connection.Open();
 
