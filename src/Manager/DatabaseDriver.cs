@@ -523,8 +523,7 @@ namespace Alvolia.Manager {
                     SetParameters(_command, "@name", _CATEGORY_DELETED, "@tooltip", _TOOLTIP_CATEGORY_DELETED);
                     _command.ExecuteNonQuery();
                     _command.CommandText = "SELECT MAX(ID) FROM categories";
-                    var scalar = _command.ExecuteScalar();
-                    _deletedID = Convert.ToInt32(scalar);
+                    _deletedID = Convert.ToInt32(_command.ExecuteScalar());
 
                     MoveCategory(categoryId, _deletedID);
                 }
@@ -544,8 +543,7 @@ namespace Alvolia.Manager {
                     _command.ExecuteNonQuery();
 
                     _command.CommandText = "SELECT MAX(ID) FROM categories";
-                    var scalar = _command.ExecuteScalar();
-                    _deletedID = Convert.ToInt32(scalar);
+                    _deletedID = Convert.ToInt32(_command.ExecuteScalar());
                     LoadCategory();
 
                     MoveRecord(dataId, _deletedID);
@@ -848,8 +846,7 @@ namespace Alvolia.Manager {
                     var buffer = new byte[length];
                     fs.Read(buffer, 0, length);
 
-                    var str = Encoding.UTF8.GetString(buffer);
-                    dataArray = str.Split(new[] { @"|||" }, StringSplitOptions.RemoveEmptyEntries);
+                    dataArray = Encoding.UTF8.GetString(buffer).Split(new[] { @"|||" }, StringSplitOptions.RemoveEmptyEntries);
                     if (dataArray.Length < 2)
                         return 0;
                     if (removeInfo)
