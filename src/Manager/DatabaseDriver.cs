@@ -205,7 +205,7 @@ namespace Alvolia.Manager {
                 _categories = new List<Category>();
             else
                 _categories.Clear();
-            Tree2List(GetCategoryList(), 0);
+            BuildTree(GetCategoryList(), 0);
         }
 
         public bool HasCategory(string text) {
@@ -250,7 +250,7 @@ namespace Alvolia.Manager {
             }
         }
 
-        private void Tree2List(List<Category> list, int index) {
+        private void BuildTree(List<Category> list, int index) {
             if (index == list.Count) return;
 
             var category = list[index];
@@ -264,7 +264,7 @@ namespace Alvolia.Manager {
                     break;
                 }
             }
-            Tree2List(list, index + 1);
+            BuildTree(list, index + 1);
         }
 
         private void CreateBackup() {
@@ -696,25 +696,25 @@ namespace Alvolia.Manager {
             return record;
         }
 
-        private void TreeRec(int id, Category c, ref Category found) {
+        private void FindInTree(int id, Category c, ref Category found) {
             if (c == null) return;
             if (c.Id == id) {
                 found = c;
                 return;
             }
-            foreach (var cc in c.Children) {
-                if (cc.Id == id) {
-                    found = cc;
+            foreach (var child in c.Children) {
+                if (child.Id == id) {
+                    found = child;
                     return;
                 }
-                TreeRec(id, cc, ref found);
+                FindInTree(id, child, ref found);
             }
         }
 
         public Category GetCategory(int id) {
             Category category = null;
             foreach (var c in _categories) {
-                TreeRec(id, c, ref category);
+                FindInTree(id, c, ref category);
                 if (category != null) break;
             }
             return category;
