@@ -507,7 +507,6 @@ namespace Alvolia.Manager {
             try {
                 _command.CommandText = string.Format("DELETE FROM data WHERE category_id = {0}", categoryId);
                 _command.ExecuteNonQuery();
-                _command.CommandText = string.Format("UPDATE categories SET children = 1 WHERE ID = {0}", categoryId);
             } catch (Exception e) {
                 Logger.Write(e.Message, e.StackTrace);
                 throw;
